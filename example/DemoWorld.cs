@@ -83,6 +83,11 @@ namespace YggShootGrowth.Example
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefabName), new Vector3(x, GroundHeight, z), Quaternion.identity);
 
         /// <summary>
+        /// Places the object and cuts it the game's way, which destroys it with its ZDO.
+        /// </summary>
+        public static void Cut(string prefabName, float x, float z) => ZNetScene.instance.Destroy(Place(prefabName, x, z));
+
+        /// <summary>
         /// Runs frames of the given step until the seconds have passed.
         /// </summary>
         public static void RunFrames(float seconds, float step = 1f)

@@ -32,7 +32,7 @@ DemoWorld.Load(1);
 DemoWorld.RunFrames(1f);
 foreach (var cut in cuts)
 {
-    ZNetScene.instance.Destroy(DemoWorld.Place(cut.Prefab, cut.X, cut.Z));
+    DemoWorld.Cut(cut.Prefab, cut.X, cut.Z);
     Console.WriteLine($"Cut {cut.Prefab} at ({cut.X}, {cut.Z}).");
 }
 // The tracker processes its queue every 5 s, so a few seconds more than the delay suffice.

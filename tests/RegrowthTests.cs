@@ -28,8 +28,8 @@ namespace YggShootGrowth.Tests
         [Fact]
         public void CutStumpAndSmallShootEachRegrowOnceTheirDelayHasPassed()
         {
-            Cut("ShootStump", 10f, 5f);
-            Cut("YggaShoot_small1", -40f, 12f);
+            DemoWorld.Cut("ShootStump", 10f, 5f);
+            DemoWorld.Cut("YggaShoot_small1", -40f, 12f);
             DemoWorld.RunFrames(15f);
             Assert.Empty(SmallShoots());
             DemoWorld.RunFrames(10f);
@@ -48,8 +48,8 @@ namespace YggShootGrowth.Tests
         [Fact]
         public void SecondCutAtTheSameSpotIsQueuedOnce()
         {
-            Cut("ShootStump", 0f, 0f);
-            Cut("ShootStump", 0.5f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0.5f, 0f);
             ZNet.instance.SaveWorld();
             Assert.Single(File.ReadAllLines(SaveFile(ZNet.instance.GetWorldUID())));
         }
@@ -61,7 +61,7 @@ namespace YggShootGrowth.Tests
         {
             var kind = prefab == "ShootStump" ? Plugin.StumpRegrowth : Plugin.SmallShootRegrowth;
             kind.Value = false;
-            Cut(prefab, 0f, 0f);
+            DemoWorld.Cut(prefab, 0f, 0f);
             kind.Value = true;
             DemoWorld.RunFrames(50f);
             Assert.Empty(SmallShoots());
@@ -70,7 +70,7 @@ namespace YggShootGrowth.Tests
         [Fact]
         public void GrownShootAtTheSpotUsesUpTheEntry()
         {
-            Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
             var grown = DemoWorld.Place("YggaShoot1", 0.5f, 0f);
             DemoWorld.RunFrames(30f);
             ZNetScene.instance.Destroy(grown);
@@ -100,7 +100,7 @@ namespace YggShootGrowth.Tests
             ModCompatibility.ServerPlugins.Add("velvelor.yggshootgrowth");
             ZNet.instance.m_worldName = modOnServer ? ZNet.instance.m_worldName : null;
             DemoWorld.RunFrames(1f);
-            Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
             DemoWorld.RunFrames(30f);
             Assert.Empty(SmallShoots());
         }
@@ -109,7 +109,7 @@ namespace YggShootGrowth.Tests
         public void HostSavesItsQueueWithTheWorldAndLoadsItAgain()
         {
             LoadWorld(300);
-            Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
             ZNet.instance.SaveWorld();
             LoadWorld(301);
             LoadWorld(300);
@@ -122,7 +122,7 @@ namespace YggShootGrowth.Tests
         {
             Plugin.RegrowthSurvivesRestart.Value = false;
             LoadWorld(400);
-            Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
             ZNet.instance.SaveWorld();
             Assert.False(File.Exists(SaveFile(400)));
         }

@@ -39,7 +39,7 @@ namespace YggShootGrowth.Tests
         [Fact]
         public void FreshlyRegrownShootScalesUpACopyOfItsVisual()
         {
-            Cut("ShootStump", 0f, 0f);
+            DemoWorld.Cut("ShootStump", 0f, 0f);
             while (SmallShoots().Length == 0)
             {
                 Time.RunFrame(1f);

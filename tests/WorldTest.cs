@@ -43,8 +43,6 @@ namespace YggShootGrowth.Tests
             DemoWorld.RunFrames(1f);
         }
 
-        protected static void Cut(string prefab, float x, float z) => ZNetScene.instance.Destroy(DemoWorld.Place(prefab, x, z));
-
         protected static GameObject[] SmallShoots() =>
             Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g.name == "YggaShoot_small1(Clone)").ToArray();
 
