@@ -100,10 +100,14 @@ namespace YggShootGrowth
         {
             var mode = CurrentMode();
             var worldUid = mode == TrackerMode.Inactive ? 0L : ZNet.instance.GetWorldUID();
-            // A new mode or world drops the queue and loads the one saved for that world. Entries
-            // from one world never spawn in another.
+            // A new mode or world saves a changed client queue, drops the queue and loads the one
+            // saved for that world. Entries from one world never spawn in another.
             if (mode != _mode || worldUid != _worldUid)
             {
+                if (_clientQueueDirty)
+                {
+                    Save();
+                }
                 _pending.Clear();
                 _clientQueueDirty = false;
                 _mode = mode;
