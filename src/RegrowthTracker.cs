@@ -336,8 +336,8 @@ namespace YggShootGrowth
                 _spaceMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
             }
             // Any of up to 30 colliders that is not part of the support rejects the spot.
-            int num = Physics.OverlapSphereNonAlloc(position, _plugin.GrowRadius.Value, _colliders, _spaceMask);
-            for (int i = 0; i < num; i++)
+            int hitCount = Physics.OverlapSphereNonAlloc(position, _plugin.GrowRadius.Value, _colliders, _spaceMask);
+            for (int i = 0; i < hitCount; i++)
             {
                 if (!ShootSurface.IsPartOfSupport(_colliders[i], support))
                 {

@@ -114,9 +114,9 @@ namespace YggShootGrowth
             support = default;
             var origin = position + Vector3.up * SearchMargin;
             // Non-alloc hits come unordered, so the nearest support is picked by distance.
-            int num = Physics.RaycastNonAlloc(origin, Vector3.down, s_rayHits, 1000f, s_supportMask);
+            int hitCount = Physics.RaycastNonAlloc(origin, Vector3.down, s_rayHits, 1000f, s_supportMask);
             float nearest = float.MaxValue;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < hitCount; i++)
             {
                 var hit = s_rayHits[i];
                 if (hit.distance >= nearest || !IsSupport(hit.collider))

@@ -39,8 +39,8 @@ namespace YggShootGrowth.Patches
                 support = supportHit.collider;
             }
             // At most 30 colliders are considered; further ones are ignored.
-            int num = Physics.OverlapSphereNonAlloc(origin.position, __instance.m_growRadius, s_colliders, s_spaceMask);
-            for (int i = 0; i < num; i++)
+            int hitCount = Physics.OverlapSphereNonAlloc(origin.position, __instance.m_growRadius, s_colliders, s_spaceMask);
+            for (int i = 0; i < hitCount; i++)
             {
                 var collider = s_colliders[i];
                 if (collider.transform.IsChildOf(origin) || ShootSurface.IsPartOfSupport(collider, support))
