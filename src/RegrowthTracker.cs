@@ -88,7 +88,7 @@ namespace YggShootGrowth
                 return TrackerMode.Host;
             }
             // A server with the mod tracks as host, so the client stays inactive there.
-            return Jotunn.Utils.ModCompatibility.IsModuleOnServer("velvelor.yggshootgrowth")
+            return Jotunn.Utils.ModCompatibility.IsModuleOnServer(YggShootGrowthPlugin.ModGuid)
                 ? TrackerMode.Inactive
                 : TrackerMode.Client;
         }
