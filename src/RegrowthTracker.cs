@@ -429,7 +429,7 @@ namespace YggShootGrowth
                         ((int)pending.Kind).ToString(CultureInfo.InvariantCulture)));
                 }
                 // Overwrites the file; an empty queue leaves an empty file.
-                File.WriteAllLines(path, lines.ToArray());
+                File.WriteAllLines(path, lines);
             }
             catch (Exception e)
             {
