@@ -20,8 +20,7 @@ namespace YggShootGrowth.Patches
         /// </summary>
         private static bool Prefix(Plant __instance, ref bool __result)
         {
-            var growing = __instance.GetComponent<GrowingYggShoot>();
-            if (!growing)
+            if (!__instance.GetComponent<GrowingYggShoot>())
             {
                 return true;
             }
